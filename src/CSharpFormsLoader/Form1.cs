@@ -198,8 +198,9 @@ namespace CSharpFormsLoader
 
                                 crcCalc_l = Crc32(inputFileLen - 4);
 
-                                // A CRC mismatch leaves inputFileValid unchanged and shows no
-                                // message.
+                                // A CRC mismatch leaves inputFileValid false and shows the
+                                // same message as a bad layout.
+                                inputFileValid = false;
                                 if (crcCalc_l == crcRead_l)
                                 {
 
@@ -223,11 +224,11 @@ namespace CSharpFormsLoader
                                     {
                                         inputFileValid = false;
                                     }
+                                }
 
-                                    if (inputFileValid == false)
-                                    {
-                                        MessageBox.Show("Input file contains errors");
-                                    }
+                                if (inputFileValid == false)
+                                {
+                                    MessageBox.Show("Input file contains errors");
                                 }
                             }
                         }
@@ -932,8 +933,9 @@ namespace CSharpFormsLoader
             int i;
 
             UInt32 crc32S = 0xFFFFFFFF;
-            while (len-- > 0)
+            for (Int64 fileIdx = 0; fileIdx < len; fileIdx++)
             {
+                crc32S ^= (UInt32)inFile[fileIdx] << 24;
                 for (i = 8; i > 0; i--)
                 {
                     crc32S = (crc32S << 1) ^ (((crc32S & 0x80000000) > 0) ? CRC32_POLY : (UInt32)0);
