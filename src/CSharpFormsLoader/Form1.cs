@@ -321,7 +321,7 @@ namespace CSharpFormsLoader
                         port.DiscardInBuffer();
 
                         closePortTime       = CLOSE_PORT_TIMEOUT;
-                        loadState           = TE_load_state.ls_wait_com_select;
+                        loadState           = TE_load_state.ls_wait_send_flash_cmd;
                         break;
                     case TE_load_state.ls_wait_send_flash_cmd:
                         closePortTime--;
@@ -592,13 +592,15 @@ namespace CSharpFormsLoader
                             }
                             else if (rxByte == MAIN_LOADER_FLASH_NOT_ALLOWED)
                             {
-                                // This ends the download and closes the port. The loop still
-                                // continues over the bytes that were counted.
+                                // This ends the download and closes the port, so the loop stops
+                                // here.
                                 SetDownloadComplete(DOWNLOAD_NOT_ALLOWED);
+                                break;
                             }
                             else if (rxByte == MAIN_LOADER_WRONG_MODEL)
                             {
                                 SetDownloadComplete(CONNECTED_KESTREL_WRONG_MODEL);
+                                break;
                             }
                             else
                             {

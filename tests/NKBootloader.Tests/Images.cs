@@ -36,13 +36,9 @@ namespace NKBootloader.Tests
             return ~crc;
         }
 
-        /// <summary>
-        /// Writes into a folder of the tests' own: Mono's file dialog starts in the last folder
-        /// used, and can deadlock closing while it makes thumbnails of a folder's pictures.
-        /// </summary>
         public static string Write(string name, byte[] data)
         {
-            string path = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "NKBootloader.Tests")).FullName, name);
+            string path = Path.Combine(Path.GetTempPath(), name);
             File.WriteAllBytes(path, data);
             return path;
         }

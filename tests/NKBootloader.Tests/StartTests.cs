@@ -1,4 +1,6 @@
+using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using CSharpFormsLoader;
 using Xunit;
@@ -13,10 +15,10 @@ namespace NKBootloader.Tests
         }
 
         /// <summary>
-        /// Runs the program's Main; during its Application.Run, act is called until it returns
-        /// true. Returns false when the window had to be closed after 20 s.
+        /// Runs run, which ends with Application.Run; during it, act is called on the window until
+        /// it returns true. Returns false when the window had to be closed after 20 s.
         /// </summary>
-        static bool RunMain(System.Func<Form1, bool> act)
+        static bool RunUntilClosed(System.Action run, System.Func<Form1, bool> act)
         {
             bool acted = false;
             bool forced = false;
@@ -37,9 +39,14 @@ namespace NKBootloader.Tests
                     }
                 };
                 watcher.Start();
-                typeof(Form1).Assembly.EntryPoint.Invoke(null, null);
+                run();
             }
             return acted && !forced;
+        }
+
+        static void RunMain()
+        {
+            typeof(Form1).Assembly.EntryPoint.Invoke(null, null);
         }
 
         [Fact]
@@ -48,7 +55,7 @@ namespace NKBootloader.Tests
             using (new Ui.PortLink("/dev/ttyUSB70"))
             {
                 string title = null;
-                Assert.True(RunMain(form =>
+                Assert.True(RunUntilClosed(RunMain, form =>
                 {
                     if (Ui.Get<ComboBox>(form, "portList").Items.Contains("/dev/ttyUSB70"))
                     {
@@ -63,16 +70,23 @@ namespace NKBootloader.Tests
         }
 
         [Fact]
-        public void ExitEndsTheProgram()
+        public void ExitClosesThePortAndEndsTheProgram()
         {
-            Form1 shown = null;
-            Assert.True(RunMain(form =>
+            using (new Device())
             {
-                shown = form;
-                Ui.Click(form, "exitMenuItem");
-                return true;
-            }));
-            Assert.True(shown.IsDisposed);
+                Form1 shown = Ui.Show();
+                DownloadTests.StartDownload(shown);
+                FieldInfo portField = typeof(Form1).GetField("port", BindingFlags.NonPublic | BindingFlags.Instance);
+                bool openBeforeExit = false;
+                Assert.True(RunUntilClosed(() => Application.Run(shown), form =>
+                {
+                    openBeforeExit = ((SerialPort)portField.GetValue(form)).IsOpen;
+                    Ui.Click(form, "exitMenuItem");
+                    return true;
+                }));
+                Assert.True(openBeforeExit);
+                Assert.False(((SerialPort)portField.GetValue(shown)).IsOpen);
+            }
         }
 
         [Fact]
@@ -92,7 +106,6 @@ namespace NKBootloader.Tests
                     Ui.WaitFor(() => portList.Items.Contains("/dev/ttyUSB73"));
                     Assert.Equal(chosen, portList.SelectedItem);
                 }
-                form.Close();
             }
         }
     }

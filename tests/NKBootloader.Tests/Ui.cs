@@ -22,24 +22,17 @@ namespace NKBootloader.Tests
         public static string NextFile;
         public static readonly List<string> Messages = new List<string>();
         static System.Windows.Forms.Timer answerer;
+        static int fileDialogTicks;
 
         public static Form1 Show()
         {
             Messages.Clear();
-            StartAnswering();
+            answerer = new System.Windows.Forms.Timer { Interval = 50 };
+            answerer.Tick += Answer;
+            answerer.Start();
             Form1 form = new Form1();
             form.Show();
             return form;
-        }
-
-        public static void StartAnswering()
-        {
-            if (answerer == null)
-            {
-                answerer = new System.Windows.Forms.Timer { Interval = 50 };
-                answerer.Tick += Answer;
-            }
-            answerer.Start();
         }
 
         static void Answer(object sender, EventArgs e)
@@ -55,8 +48,15 @@ namespace NKBootloader.Tests
                 {
                     Messages.Add((string)text.GetValue(dialog));
                 }
+                else if (++fileDialogTicks < 10)
+                {
+                    // Mono's file dialog makes thumbnails of its folder's pictures on a thread of
+                    // its own, and deadlocks when closed before that is done.
+                    continue;
+                }
                 else
                 {
+                    fileDialogTicks = 0;
                     dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = NextFile;
                 }
                 accept.PerformClick();
@@ -107,7 +107,7 @@ namespace NKBootloader.Tests
             {
                 form.Close();
             }
-            answerer?.Stop();
+            answerer?.Dispose();
         }
 
         /// <summary>
