@@ -72,8 +72,16 @@ namespace NKBootloader.Tests
             }
             else
             {
-                ((ToolStripMenuItem)form.MainMenuStrip.Items[0]).DropDownItems[name].PerformClick();
+                MenuItem(form, name).PerformClick();
             }
+        }
+
+        /// <summary>
+        /// An item of the File menu.
+        /// </summary>
+        public static ToolStripItem MenuItem(Form1 form, string name)
+        {
+            return ((ToolStripMenuItem)form.MainMenuStrip.Items[0]).DropDownItems[name];
         }
 
         public static void Open(Form1 form, string path)
