@@ -176,7 +176,7 @@ namespace CSharpFormsLoader
                     {
                         //Finding the binary file size
                         inputFileLen = fs.Length;
-                        if ((inputFileLen > 0) && (inputFileLen < MAX_FILE_SIZE))
+                        if ((inputFileLen >= 4) && (inputFileLen < MAX_FILE_SIZE))
                         {
                             using (BinaryReader br = new BinaryReader(fs))
                             {

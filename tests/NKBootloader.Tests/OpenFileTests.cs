@@ -34,8 +34,9 @@ namespace NKBootloader.Tests
             Ui.Open(form, Images.Write("flasher.bin", Images.Make(100, 550)));
             Ui.Open(form, Images.Write("main.bin", Images.Make(102, 551)));
             Ui.Open(form, Images.Write("empty.bin", new byte[0]));
+            Ui.Open(form, Images.Write("short.bin", new byte[3]));
             Ui.Open(form, Images.Write("image.txt", Images.Make(102, 550)));
-            Assert.Equal(new[] { "Input file contains errors", "Input file contains errors", "Incompatible file size!", "Incompatible file type" }, Ui.Messages);
+            Assert.Equal(new[] { "Input file contains errors", "Input file contains errors", "Incompatible file size!", "Incompatible file size!", "Incompatible file type" }, Ui.Messages);
         }
     }
 }
