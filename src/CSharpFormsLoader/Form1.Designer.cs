@@ -20,7 +20,7 @@ namespace CSharpFormsLoader
             this.openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
             this.mainMS = new System.Windows.Forms.MenuStrip();
             this.openFileToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.openBinFileIleMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.openBinFileMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.exitMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.DownloadManagerTmr = new System.Windows.Forms.Timer(this.components);
             this.btnStartDownload = new System.Windows.Forms.Button();
@@ -52,18 +52,18 @@ namespace CSharpFormsLoader
             // openFileToolStripMenuItem
             // 
             this.openFileToolStripMenuItem.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
-            this.openBinFileIleMenuItem,
+            this.openBinFileMenuItem,
             this.exitMenuItem});
             this.openFileToolStripMenuItem.Name = "openFileToolStripMenuItem";
             this.openFileToolStripMenuItem.Size = new System.Drawing.Size(37, 20);
             this.openFileToolStripMenuItem.Text = "File";
             // 
-            // openBinFileIleMenuItem
+            // openBinFileMenuItem
             // 
-            this.openBinFileIleMenuItem.Name = "openBinFileIleMenuItem";
-            this.openBinFileIleMenuItem.Size = new System.Drawing.Size(146, 22);
-            this.openBinFileIleMenuItem.Text = "Open BIN FIle";
-            this.openBinFileIleMenuItem.Click += new System.EventHandler(this.openBinFileMenuItem_Click);
+            this.openBinFileMenuItem.Name = "openBinFileMenuItem";
+            this.openBinFileMenuItem.Size = new System.Drawing.Size(146, 22);
+            this.openBinFileMenuItem.Text = "Open BIN FIle";
+            this.openBinFileMenuItem.Click += new System.EventHandler(this.openBinFileMenuItem_Click);
             // 
             // exitMenuItem
             // 
@@ -188,7 +188,7 @@ namespace CSharpFormsLoader
         private System.Windows.Forms.OpenFileDialog openFileDialog1;
         private System.Windows.Forms.MenuStrip mainMS;
         private System.Windows.Forms.ToolStripMenuItem openFileToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem openBinFileIleMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem openBinFileMenuItem;
         private System.Windows.Forms.Timer DownloadManagerTmr;
         private System.Windows.Forms.Button btnStartDownload;
         private System.Windows.Forms.ToolStripMenuItem exitMenuItem;

@@ -675,7 +675,7 @@ namespace CSharpFormsLoader
                     // SetDownloadComplete re-enables them.
                     portList.Enabled            = false;
                     btnStartDownload.Enabled    = false;
-                    openBinFileIleMenuItem.Enabled    = false;
+                    openBinFileMenuItem.Enabled    = false;
 
                     //Shows file and comms error on GUI
                     if (showErrors)
@@ -863,7 +863,7 @@ namespace CSharpFormsLoader
             CloseSerialPort();
             portList.Enabled            = true;
             btnStartDownload.Enabled    = true;
-            openBinFileIleMenuItem.Enabled    = true;
+            openBinFileMenuItem.Enabled    = true;
             loadState                   = TE_load_state.ls_unknown;
             progressBarFlashing.Visible = false;
             startDownload               = false;

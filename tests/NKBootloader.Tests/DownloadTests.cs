@@ -36,7 +36,7 @@ namespace NKBootloader.Tests
         {
             StartDownload(form);
             ComboBox portList = Ui.Get<ComboBox>(form, "portList");
-            ToolStripItem openItem = Ui.MenuItem(form, "openBinFileIleMenuItem");
+            ToolStripItem openItem = Ui.MenuItem(form, "openBinFileMenuItem");
             Assert.False(portList.Enabled || Ui.Get<Button>(form, "btnStartDownload").Enabled || openItem.Enabled);
             Ui.WaitFor(() => Ui.Messages.Count > 0, 60);
             Assert.True(portList.Enabled && Ui.Get<Button>(form, "btnStartDownload").Enabled && openItem.Enabled);

@@ -87,7 +87,7 @@ namespace NKBootloader.Tests
         public static void Open(Form1 form, string path)
         {
             NextFile = path;
-            Click(form, "openBinFileIleMenuItem");
+            Click(form, "openBinFileMenuItem");
         }
 
         public static T Get<T>(Form1 form, string name) where T : Control
