@@ -166,7 +166,7 @@ namespace CSharpFormsLoader
             Int64 fileIndex_l = 0;
             UInt32 crcCalc_l = 0;
             UInt32 crcRead_l = 0;
-            Int64 crdIndex_l = 0;
+            Int64 crcIndex_l = 0;
 
             if ( openFileDialog1.ShowDialog() == DialogResult.OK )
             {
@@ -182,18 +182,18 @@ namespace CSharpFormsLoader
                             {
                                 for (fileIndex_l = 0; fileIndex_l < inputFileLen; fileIndex_l++)
                                 {
-                                    inFile[fileIndex_l] = (Byte)br.ReadByte();
+                                    inFile[fileIndex_l] = br.ReadByte();
                                 }
 
                                 //Taking the CRC bytes from the .bin file which is located at the end of the file file
-                                crdIndex_l = inputFileLen - 1;
+                                crcIndex_l = inputFileLen - 1;
                                 // The last file byte becomes the most significant byte of the CRC,
                                 // so the CRC is stored low byte first.
                                 for (fileIndex_l = 0; fileIndex_l < 4; fileIndex_l++)
                                 {
                                     crcRead_l <<= 8;
-                                    crcRead_l |= (UInt32)inFile[crdIndex_l];
-                                    crdIndex_l--;
+                                    crcRead_l |= inFile[crcIndex_l];
+                                    crcIndex_l--;
                                 }
 
                                 crcCalc_l = Crc32(inputFileLen - 4);
@@ -250,7 +250,7 @@ namespace CSharpFormsLoader
                             {
                                 for (fileIndex_l = 0; fileIndex_l < configFileLen; fileIndex_l++)
                                 {
-                                    configFile[fileIndex_l] = (Byte)br.ReadByte();
+                                    configFile[fileIndex_l] = br.ReadByte();
                                 }
                                 
                                 //Checking if showErrorsOnGui is on
@@ -314,7 +314,7 @@ namespace CSharpFormsLoader
                     case TE_load_state.ls_send_flash_cmd:
                         txBlock[0]          = (Byte)':';
                         txBlock[1]          = (Byte)']';
-                        txBlock[2]          = (Byte) 0x0D; //Carriage return
+                        txBlock[2]          = 0x0D; //Carriage return
 
                         sendTxBlk           = true;
                         sizeTxBlk           = 3;
@@ -452,7 +452,7 @@ namespace CSharpFormsLoader
                                 // written.
                                 if (startOfpDownload)
                                 {
-                                    loadState = TE_load_state.ls_wait_flasher_active;;
+                                    loadState = TE_load_state.ls_wait_flasher_active;
                                 }
                                 else
                                 {
@@ -524,7 +524,7 @@ namespace CSharpFormsLoader
                         break;
                     case TE_load_state.ls_send_block:
                         // Example: block 2 starts at mainProgOffset + 1100.
-                        fileIdx     = mainProgOffset + (blockNum * (UInt32)PROG_BLK_SIZE);
+                        fileIdx     = mainProgOffset + (blockNum * PROG_BLK_SIZE);
                         sizeTxBlk   = (Int32) CreatePacket (TX_PROG_BLK_CMD, fileIdx, (UInt16)PROG_BLK_SIZE);
                         sendTxBlk   = true;
                         port.DiscardInBuffer();
@@ -940,7 +940,7 @@ namespace CSharpFormsLoader
                 crc32S ^= (UInt32)inFile[fileIdx] << 24;
                 for (i = 8; i > 0; i--)
                 {
-                    crc32S = (crc32S << 1) ^ (((crc32S & 0x80000000) > 0) ? CRC32_POLY : (UInt32)0);
+                    crc32S = (crc32S << 1) ^ (((crc32S & 0x80000000) > 0) ? CRC32_POLY : 0);
                 }
             }
             crc32S = crc32S ^ 0xFFFFFFFF;
