@@ -2,7 +2,7 @@
 """Stand-in for the Kestrel device, which can't be had here; not part of the program.
 
 Serves a pseudo-terminal at a serial-port name that Mono's SerialPort.GetPortNames lists and
-plays the device's side of the download as ../shared/JOBS.md gives it: the running application
+plays the device's side of the download as Form1.cs speaks it: the running application
 restarts into its preloader on ":]" + CR, the preloader takes the RAM flasher blocks, and the RAM
 flasher takes the main program blocks. What it takes is written to OUTPUT on the jump to main.
 

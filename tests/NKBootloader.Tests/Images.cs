@@ -5,7 +5,7 @@ using System.Linq;
 namespace NKBootloader.Tests
 {
     /// <summary>
-    /// Firmware images as ../shared/JOBS.md lays them out: flasher size, RAM flasher, main
+    /// Firmware images as Form1.cs reads them: flasher size, RAM flasher, main
     /// program, CRC-32/BZIP2 of all bytes before it, low byte first.
     /// </summary>
     static class Images
